@@ -7,7 +7,7 @@ namespace PCController;
 /// Every path is recomputed on each access and nothing here creates a directory, so writers must
 /// create VaultDir or ProgramDataDir first.
 /// </summary>
-public static class AppPaths
+public static partial class AppPaths
 {
     /// <summary>
     /// The per-machine data root, shared by all users, so the agent and the watchdog resolve the
@@ -20,10 +20,6 @@ public static class AppPaths
     public static string LogFilePath => Path.Combine(ProgramDataDir, "app.log");
 
     public static string LogDir => Path.Combine(ProgramDataDir, "logs");
-
-    public static string VaultDir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-        "CueFlow", "vault");
 
     /// <summary>
     /// TokenStorePath, CachedTokenHandoffPath and PendingTokenPath all resolve to this same file,
@@ -73,13 +69,6 @@ public static class AppPaths
     public static string LogFilePathVault => Path.Combine(ProgramDataDir, "app.log");
 
     public static string CrashLogPath => Path.Combine(LogDir, "crash.log");
-
-    public static string SuppressRelaunchPath => Path.Combine(VaultDir, "cueflow-suppress.txt");
-
-    /// <summary>
-    /// Uses the temp folder of the current process, so this path differs between accounts.
-    /// </summary>
-    public static string LegacySuppressRelaunchPath => Path.Combine(Path.GetTempPath(), "cueflow-suppress-watchdog.txt");
 
     /// <summary>
     /// Falls back to the main module's path, then to an empty string, so callers must handle an

@@ -3,7 +3,7 @@ namespace PCController;
 /// <summary>
 /// ObneNia PC Agent — file and folder locations.
 /// </summary>
-public static class AppPaths
+public static partial class AppPaths
 {
     public const string ProductName = "ObneNia PC Agent";
     public const string AppFolderName = "SyteRa";

@@ -731,9 +731,9 @@ namespace PCController
             form.Font = new Font("Segoe UI", 9f);
         }
 
-        public static void StyleLabel(Label label, bool muted = false)
+        public static void StyleLabel(Label label, bool secondary = false)
         {
-            label.ForeColor = muted ? Muted : Text;
+            label.ForeColor = secondary ? Muted : Text;
             label.BackColor = Color.Transparent;
         }
 

@@ -10,11 +10,11 @@ namespace PCController;
 public static class WolSender
 {
     /// <summary>
-    /// Fire-and-forget. Failures are only logged, and the caller never learns the result.
+    /// Fire-and-forget. Failures are only logged, and the returned task never faults.
     /// </summary>
-    public static void SendMagicPacketAsync(string mac, string? hintIpv4 = null)
+    public static Task SendMagicPacketAsync(string mac, string? hintIpv4 = null)
     {
-        _ = Task.Run(() =>
+        return Task.Run(() =>
         {
             try
             {

@@ -10,7 +10,7 @@ namespace GarvoVel;
 
 static class Program
 {
-    private const string AppFolder = "ObneNiaPCAgent";
+    private const string AppFolder = "SyteRa";
 
     [STAThread]
     static int Main(string[] args)
@@ -260,7 +260,7 @@ static class Program
             }
             finally
             {
-                System.Security.Cryptography.CryptographicOperations.ZeroMemory(plain);
+                Array.Clear(plain, 0, plain.Length);
             }
         }
         catch

@@ -56,6 +56,8 @@ public class ApiResponse<T>
 /// </summary>
 public class PcCountdownPayload
 {
+    [JsonProperty("tableId")]
+    public string? TableId { get; set; }
     [JsonProperty("status")]
     public string Status { get; set; } = string.Empty;
     [JsonProperty("kind")]
@@ -117,4 +119,18 @@ public class Command
     public string? MacAddress { get; set; }
     [JsonProperty("localIp")]
     public string? LocalIp { get; set; }
+}
+
+/// <summary>
+/// The server's passcodeSync object: a salt and the lowercase hex SHA-256 of salt + "\0" +
+/// passcode. The uninstall gate reads the same JSON from passcode-sync.json.
+/// </summary>
+public class PasscodeSyncPayload
+{
+    [JsonProperty("version")]
+    public long Version { get; set; }
+    [JsonProperty("salt")]
+    public string Salt { get; set; } = string.Empty;
+    [JsonProperty("passcodeHash")]
+    public string PasscodeHash { get; set; } = string.Empty;
 }

@@ -201,6 +201,7 @@ namespace PCController
             View.Application.Run();
 
             // This runs only after the message loop ends, meaning after Application.Exit.
+            _notifyIcon?.Dispose();
             ProcessProtection.DisableProtection();
             ReleaseSingleInstanceMutex();
         }

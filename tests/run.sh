@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 if [ -z "${IN_TEST_NAMESPACE:-}" ]; then
-  dotnet build PCController.slnx -nologo -v quiet
+  dotnet build PCController.slnx -nologo -v quiet -clp:ErrorsOnly
   IN_TEST_NAMESPACE=1 exec unshare --mount --net "$0" "$@"
 fi
 

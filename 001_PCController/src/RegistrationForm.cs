@@ -107,11 +107,13 @@ public sealed class RegistrationForm : Form
         if (url.Length == 0)
         {
             SetStatus("Enter the venue URL.", ok: false);
+            _urlBox.Focus();
             return;
         }
         if (name.Length == 0)
         {
             SetStatus("Enter a device name.", ok: false);
+            _nameBox.Focus();
             return;
         }
 

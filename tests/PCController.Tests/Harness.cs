@@ -186,18 +186,19 @@ static class Ui
     public static string? FindWindow(string name) =>
         Run("xdotool", $"search --onlyvisible --name \"{name}\"").Split('\n').FirstOrDefault(l => l.Trim().Length > 0)?.Trim();
 
-    public static string WaitWindow(string name, int seconds = 60)
+    public static string FocusWindow(string name, int seconds = 60)
     {
         string? id = null;
         Repo.WaitFor(() => (id = FindWindow(name)) != null, "window " + name, seconds);
+        // Focusing a Mono form again moves its focus back to the first box, so it happens once here.
+        Run("xdotool", $"windowfocus {id}");
+        Thread.Sleep(500);
         return id!;
     }
 
-    /// <summary>Focuses the window, types the text, then presses the keys (e.g. "Return").</summary>
-    public static void Type(string window, string text, string keys = "")
+    /// <summary>Types into the focused window, then presses the keys (e.g. "Return").</summary>
+    public static void Type(string text, string keys = "")
     {
-        Run("xdotool", $"windowfocus {window}");
-        Thread.Sleep(300);
         if (text.Length > 0) Run("xdotool", $"type --delay 30 \"{text}\"");
         if (keys.Length > 0) Run("xdotool", "key --delay 100 " + keys);
         Thread.Sleep(300);

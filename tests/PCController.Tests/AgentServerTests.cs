@@ -1,0 +1,146 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using Newtonsoft.Json.Linq;
+using PCController;
+using Xunit;
+
+namespace PCController.Tests;
+
+/// <summary>The agent started as a program, commanded through the venue server's stand-in.</summary>
+public class AgentServerTests
+{
+    public AgentServerTests() => Repo.ResetAgentFiles();
+
+    private static LockStateStore.State LockState => LockStateStore.Load();
+
+    public static string QrPng()
+    {
+        using var bitmap = new Bitmap(64, 64);
+        using (var g = Graphics.FromImage(bitmap))
+        {
+            g.Clear(Color.White);
+            g.FillRectangle(Brushes.Black, 8, 8, 20, 20);
+        }
+        using var stream = new MemoryStream();
+        bitmap.Save(stream, ImageFormat.Png);
+        return Convert.ToBase64String(stream.ToArray());
+    }
+
+    [Fact]
+    public void RegistrationDialogRefusesAnEmptyUrlThenRegistersAndConnects()
+    {
+        using var server = new VenueServer();
+        using var agent = AppProcess.Agent();
+        Ui.FocusWindow("Register device");
+
+        Ui.Type("", "Return");
+        Thread.Sleep(1500);
+        Assert.NotNull(Ui.FindWindow("Register device"));
+        Assert.Empty(server.Call("GET", "/api/pc-devices")["devices"]!);
+
+        Ui.Type(server.Url, "Tab Tab");
+        Ui.Type(VenueServer.EnrollmentToken, "Return");
+
+        Repo.WaitFor(() => new DeviceManager().GetDeviceRegistration() != null, "the saved registration");
+        var code = new DeviceManager().GetDeviceRegistration()!.DeviceCode;
+        Repo.WaitFor(() => (bool?)server.Device(code)?["socketConnected"] == true, "the agent's socket");
+        Assert.Contains(server.Url, File.ReadAllText(AppPaths.ConfigJson));
+        Assert.Null(Ui.FindWindow("Register device"));
+    }
+
+    [Fact]
+    public void BootLocksALinkedDeviceBeforeAnyServerContactAndLeavesARelayUnlocked()
+    {
+        var manager = new DeviceManager();
+        manager.SaveDeviceRegistration(new Models.DeviceRegistration { DeviceCode = "PC-B", DeviceIdentity = "id", DeviceName = "Bay 2", TableId = "T2" });
+        using (var agent = AppProcess.Agent("http://127.0.0.1:9"))
+        {
+            agent.WaitForLog("Body: Waiting for server…");
+            Repo.WaitFor(() => LockState.LastAppliedAction == "boot", "the boot lock state");
+            Assert.Equal("locked", LockState.Desired);
+        }
+
+        Repo.ResetAgentFiles();
+        manager.SaveDeviceRegistration(new Models.DeviceRegistration { DeviceCode = "PC-R", DeviceIdentity = "id", DeviceName = "Relay", TableId = null });
+        using (var agent = AppProcess.Agent("http://127.0.0.1:9"))
+        {
+            Repo.WaitFor(() => LockState.LastAppliedAction == "boot-relay", "the relay's boot state");
+            Assert.Equal("unlocked", LockState.Desired);
+            Assert.DoesNotContain("Initialized blocking screen", AppProcess.Log);
+        }
+    }
+
+    [Fact]
+    public void LockShowsTheServersTextsAndQrThenUnlockClearsIt()
+    {
+        using var server = new VenueServer();
+        var device = server.RegisterAndSave("Bay 7", "T7");
+        using var agent = AppProcess.Agent(server.Url);
+        Repo.WaitFor(() => (bool?)server.Device(device.DeviceCode)?["socketConnected"] == true, "the agent's socket");
+
+        server.Control(device.DeviceCode, new
+        {
+            action = "lock", tableName = "Table 7", lockTitle = "Closed now", lockMessage = "See the counter",
+            qrHint = "Scan to pay", qrCodeBase64 = QrPng(), lockKind = "end"
+        });
+        agent.WaitForLog("Message updated: Closed now, Identity: Table 7, Body: See the counter");
+        agent.WaitForLog("QR code updated successfully");
+        agent.WaitForLog("Post-lock monitor-off scheduled");
+        Assert.Equal("locked", LockState.Desired);
+
+        server.Control(device.DeviceCode, new { action = "unlock" });
+        agent.WaitForLog("PC ACCESS UNBLOCKED");
+        agent.WaitForLog("Post-lock close cancelled");
+        Assert.Equal(("unlocked", "unlock"), (LockState.Desired, LockState.LastAppliedAction));
+    }
+
+    [Fact]
+    public void PollingCarriesCommandsAndTableLinksThenIdentityErrorsReopenRegistration()
+    {
+        using var server = new VenueServer(socket: false);
+        var device = server.RegisterAndSave("Bay 5", null);
+        using var agent = AppProcess.Agent(server.Url);
+        agent.WaitForLog("Starting command polling");
+
+        server.Call("POST", $"/api/pc-devices/{device.DeviceCode}/table", new { tableId = "T5" });
+        Repo.WaitFor(() => new DeviceManager().GetDeviceRegistration()?.TableId == "T5", "the polled table link");
+        server.Control(device.DeviceCode, new { action = "lock", lockTitle = "Polled lock" });
+        agent.WaitForLog("Message updated: Polled lock");
+
+        server.Call("DELETE", $"/api/pc-devices/{device.DeviceCode}?deviceIdentity={device.DeviceIdentity}");
+        agent.WaitForLog("Authentication/Registration error (3/3)");
+        Ui.FocusWindow("Register device");
+    }
+
+    [Fact]
+    public void HeartbeatReportsLockStateAndFingerprintAndAppliesHibernateAfterLock()
+    {
+        using var server = new VenueServer(hibernateAfterLock: true);
+        var device = server.RegisterAndSave("Bay 3", "T3");
+        using var agent = AppProcess.Agent(server.Url);
+
+        JToken? beat = null;
+        Repo.WaitFor(() => (beat = server.Device(device.DeviceCode)?["lastHeartbeat"])?.Type == JTokenType.Object, "a heartbeat");
+        Assert.True((bool)beat!["locked"]!);
+        Assert.Equal("boot", (string?)beat["lastAppliedAction"]);
+        Assert.Equal(HardwareFingerprint.Get(), (string?)beat["hardwareFingerprint"]);
+        Assert.True(((JObject)beat).ContainsKey("macAddress") && ((JObject)beat).ContainsKey("localIp"));
+
+        server.Control(device.DeviceCode, new { action = "lock" });
+        agent.WaitForLog("Post-lock hibernate scheduled");
+    }
+
+    [Fact]
+    public void TableLinkFromTheSocketIsSavedAndUnlinkingClearsIt()
+    {
+        using var server = new VenueServer();
+        var device = server.RegisterAndSave("Bay 9", null);
+        using var agent = AppProcess.Agent(server.Url);
+        Repo.WaitFor(() => (bool?)server.Device(device.DeviceCode)?["socketConnected"] == true, "the agent's socket");
+
+        server.Call("POST", $"/api/pc-devices/{device.DeviceCode}/table", new { tableId = "T9" });
+        Repo.WaitFor(() => new DeviceManager().GetDeviceRegistration()?.TableId == "T9", "the table link");
+        server.Call("POST", $"/api/pc-devices/{device.DeviceCode}/table", new { tableId = (string?)null });
+        Repo.WaitFor(() => new DeviceManager().GetDeviceRegistration()?.TableId == null, "the table unlink");
+    }
+}

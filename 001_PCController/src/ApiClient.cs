@@ -574,10 +574,12 @@ namespace PCController
             catch (Exception ex)
             {
                 Logger.LogError("ApiClient", "Validate exit passcode exception", ex, null);
+                // The innermost message names the network failure ("Connection refused"); on
+                // .NET Framework the outer one is only "An error occurred while sending the request".
                 return new ApiResponse<object>
                 {
                     Success = false,
-                    Error = ex.Message
+                    Error = ex.GetBaseException().Message
                 };
             }
         }

@@ -62,13 +62,16 @@ public class ProtocolTests
     [Fact]
     public void StaleCutoffAndLockSequenceDropCommandsOlderThanTheLastUnlock()
     {
-        var before = new Command { Action = "lock", Timestamp = DateTime.UtcNow.AddSeconds(-5).ToString("O") };
+        var stamp = DateTime.UtcNow.AddSeconds(-5).ToString("O");
+        var before = new Command { Action = "lock", Timestamp = stamp };
         Assert.False((bool)CallProgram("IsStalePowerCommand", before)!);
 
         CallProgram("NoteUnlockOrResume", "unlock");
         Assert.True((bool)CallProgram("IsStalePowerCommand", before)!);
         Assert.True((bool)CallProgram("IsStalePowerCommand", new Command { Action = "hibernate" })!);
         Assert.False((bool)CallProgram("IsStalePowerCommand", new Command { Action = "lock", Timestamp = DateTime.UtcNow.AddSeconds(5).ToString("O") })!);
+        CallProgram("ProcessCommandOnUi", new Command { Action = "hibernate", Timestamp = stamp }, 0);
+        Assert.Contains("Ignoring stale hibernate", AppProcess.Log);
 
         ProgramType.GetField("_lockCommandSeq", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, 2);
         CallProgram("ProcessCommandOnUi", new Command { Action = "lock" }, 1);

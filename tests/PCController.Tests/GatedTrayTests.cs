@@ -139,9 +139,6 @@ public class GatedTrayTests
         Assert.False(AutostartHelper.IsEnabled());
     }
 
-    private static string PixelAt(int x, int y) =>
-        System.Text.RegularExpressions.Regex.Match(Ui.Run("import", $"-window root -crop 1x1+{x}+{y} txt:-"), "#[0-9A-F]{6}").Value;
-
     [Fact]
     public void BrandingPresetIsSavedAndTheOpenLockReloadsIt()
     {
@@ -156,7 +153,7 @@ public class GatedTrayTests
         server.Control(device.DeviceCode, new { action = "lock", lockKind = "pause" });
         agent.WaitForLog("PC ACCESS BLOCKED");
         Thread.Sleep(1000);
-        var plain = PixelAt(40, 400);
+        var plain = Ui.PixelAt(40, 400);
 
         // The lock covers the screen; the staff member brings the open dialog back to the front.
         Ui.Run("xdotool", $"windowraise {form}");
@@ -166,7 +163,7 @@ public class GatedTrayTests
         Repo.WaitFor(() => File.Exists(AppPaths.LockWallpaperPath), "the saved wallpaper");
         Ui.Run("xdotool", $"mousemove {origin[0] + 76} {origin[1] + 596} sleep 0.3 click 1");
         agent.WaitForLog("Lock branding updated");
-        Repo.WaitFor(() => PixelAt(40, 400) != plain, "the lock screen to show the wallpaper", 20);
+        Repo.WaitFor(() => Ui.PixelAt(40, 400) != plain, "the lock screen to show the wallpaper", 20);
     }
 
     [Fact]

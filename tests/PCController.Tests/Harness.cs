@@ -204,6 +204,10 @@ static class Ui
         Thread.Sleep(300);
     }
 
+    /// <summary>The colour of one screen pixel, as #RRGGBB.</summary>
+    public static string PixelAt(int x, int y) =>
+        Regex.Match(Run("import", $"-window root -crop 1x1+{x}+{y} txt:-"), "#[0-9A-F]{6}").Value;
+
     /// <summary>Right-clicks the tray icon and clicks the menu item at that row (0 = Register, 4 = Exit).</summary>
     public static void TrayMenu(int row)
     {

@@ -80,9 +80,6 @@ public class PowerTests
         }
     }
 
-    private static string PixelAt(int x, int y) =>
-        Regex.Match(Ui.Run("import", $"-window root -crop 1x1+{x}+{y} txt:-"), "#[0-9A-F]{6}").Value;
-
     private static string? BannerText() =>
         Regex.Match(Ui.Run("xwininfo", "-root -tree"), "\"(Session ends in \\d\\d:\\d\\d)\"") is { Success: true } m ? m.Groups[1].Value : null;
 
@@ -109,7 +106,7 @@ public class PowerTests
 
             Countdown("T2", "critical", 30000, true);
             var colours = new HashSet<string>();
-            Repo.WaitFor(() => colours.Add(PixelAt(455, 28)) && colours.Count >= 2, "the banner to blink", 10);
+            Repo.WaitFor(() => colours.Add(Ui.PixelAt(455, 28)) && colours.Count >= 2, "the banner to blink", 10);
 
             Countdown("T2", "cleared", 0, true);
             Repo.WaitFor(() => BannerText() == null, "the banner to hide on cleared");

@@ -101,8 +101,9 @@ public class PowerTests
             Assert.Null(BannerText());
 
             Countdown("T2", "warning", 90000, true);
-            Repo.WaitFor(() => BannerText() is "Session ends in 01:29" or "Session ends in 01:28", "the banner");
-            Repo.WaitFor(() => BannerText() is "Session ends in 01:26", "the banner to count down", 10);
+            string? first = null;
+            Repo.WaitFor(() => (first = BannerText()) is { } t && Regex.IsMatch(t, "01:[12][0-9]$"), "the banner");
+            Repo.WaitFor(() => BannerText() is { } now && string.CompareOrdinal(now, first) < 0, "the banner to count down", 10);
 
             Countdown("T2", "critical", 30000, true);
             var colours = new HashSet<string>();

@@ -201,6 +201,7 @@ namespace PCController
             View.Application.Run();
 
             // This runs only after the message loop ends, meaning after Application.Exit.
+            // The tray icon is removed with the process; left to the finalizer it can hold the exit.
             _notifyIcon?.Dispose();
             ProcessProtection.DisableProtection();
             ReleaseSingleInstanceMutex();

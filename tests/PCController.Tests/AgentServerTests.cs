@@ -43,7 +43,7 @@ public class AgentServerTests
 
         Repo.WaitFor(() => new DeviceManager().GetDeviceRegistration() != null, "the saved registration");
         var code = new DeviceManager().GetDeviceRegistration()!.DeviceCode;
-        Repo.WaitFor(() => (bool?)server.Device(code)?["socketConnected"] == true, "the agent's socket");
+        server.WaitForSocket(code);
         Assert.Contains(server.Url, File.ReadAllText(AppPaths.ConfigJson));
         Assert.Null(Ui.FindWindow("Register device"));
     }
@@ -76,7 +76,7 @@ public class AgentServerTests
         using var server = new VenueServer();
         var device = server.RegisterAndSave("Bay 7", "T7");
         using var agent = AppProcess.Agent(server.Url);
-        Repo.WaitFor(() => (bool?)server.Device(device.DeviceCode)?["socketConnected"] == true, "the agent's socket");
+        server.WaitForSocket(device.DeviceCode);
 
         server.Control(device.DeviceCode, new
         {
@@ -136,7 +136,7 @@ public class AgentServerTests
         using var server = new VenueServer();
         var device = server.RegisterAndSave("Bay 9", null);
         using var agent = AppProcess.Agent(server.Url);
-        Repo.WaitFor(() => (bool?)server.Device(device.DeviceCode)?["socketConnected"] == true, "the agent's socket");
+        server.WaitForSocket(device.DeviceCode);
 
         server.Call("POST", $"/api/pc-devices/{device.DeviceCode}/table", new { tableId = "T9" });
         Repo.WaitFor(() => new DeviceManager().GetDeviceRegistration()?.TableId == "T9", "the table link");

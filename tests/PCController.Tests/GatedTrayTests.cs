@@ -31,7 +31,7 @@ public class GatedTrayTests
         var device = server.RegisterAndSave("Bay 6", null);
         using (var agent = AppProcess.Agent(server.Url))
         {
-            Repo.WaitFor(() => (bool?)server.Device(device.DeviceCode)?["socketConnected"] == true, "the agent's socket");
+            server.WaitForSocket(device.DeviceCode);
 
             Ui.TrayMenu(Exit);
             EnterPasscode("Exit", "1111");
@@ -145,7 +145,7 @@ public class GatedTrayTests
         using var server = new VenueServer();
         var device = server.RegisterAndSave("Bay 1", null);
         using var agent = AppProcess.Agent(server.Url);
-        Repo.WaitFor(() => (bool?)server.Device(device.DeviceCode)?["socketConnected"] == true, "the agent's socket");
+        server.WaitForSocket(device.DeviceCode);
 
         Ui.TrayMenu(Branding);
         EnterPasscode("Lock branding", VenueServer.ExitPasscode);

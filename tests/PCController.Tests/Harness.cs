@@ -117,6 +117,9 @@ sealed class VenueServer : IDisposable
         return device;
     }
 
+    public void WaitForSocket(string code) =>
+        Repo.WaitFor(() => (bool?)Device(code)?["socketConnected"] == true, "the agent's socket");
+
     public JObject Control(string code, object command) => Call("POST", $"/api/pc-devices/{code}/control", command);
 
     public void Dispose()

@@ -18,7 +18,7 @@ public class PowerTests
         var server = new VenueServer(hibernateAfterLock: hibernateAfterLock);
         var device = server.RegisterAndSave("Bay " + tableId, tableId);
         var agent = AppProcess.Agent(server.Url);
-        Repo.WaitFor(() => (bool?)server.Device(device.DeviceCode)?["socketConnected"] == true, "the agent's socket");
+        server.WaitForSocket(device.DeviceCode);
         return (server, device, agent);
     }
 

@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-using Newtonsoft.Json;
 using PCController;
 using Xunit;
 

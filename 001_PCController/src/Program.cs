@@ -1668,29 +1668,33 @@ namespace PCController
                                         "Invalid device identity. Right-click the tray icon → Register/Re-register Device, then register again with your venue URL.",
                                         View.ToolTipIcon.Warning);
 
-                                    // The one-shot timer opens registration about 500 ms later.
-                                    // The polling loop has already ended by then.
-                                    var timer = new View.Timer { Interval = 500 };
-                                    timer.Tick += (s, e) =>
+                                    // The one-shot timer opens registration about 500 ms later. It is made and started
+                                    // on the UI thread, whose message loop makes it tick. The polling loop has already
+                                    // ended by then.
+                                    UiSync.BeginOnUi(() =>
                                     {
-                                        timer.Stop();
-                                        timer.Dispose();
-                                        Logger.LogInfo("Application", "Opening registration dialog due to device not found (via timer)");
-                                        try
+                                        var timer = new View.Timer { Interval = 500 };
+                                        timer.Tick += (s, e) =>
                                         {
-                                            ShowRegistrationDialogInternal();
-                                        }
-                                        catch (Exception ex)
-                                        {
-                                            Logger.LogError("Application", "Failed to open registration dialog", ex);
-                                            View.MessageBox.Show(
-                                                "Invalid device identity. Right-click the tray icon → Register/Re-register Device.\n\nError: " + ex.Message,
-                                                "ObneNia PC Agent — Re-register required",
-                                                View.MessageBoxButtons.OK,
-                                                View.MessageBoxIcon.Warning);
-                                        }
-                                    };
-                                    timer.Start();
+                                            timer.Stop();
+                                            timer.Dispose();
+                                            Logger.LogInfo("Application", "Opening registration dialog due to device not found (via timer)");
+                                            try
+                                            {
+                                                ShowRegistrationDialogInternal();
+                                            }
+                                            catch (Exception ex)
+                                            {
+                                                Logger.LogError("Application", "Failed to open registration dialog", ex);
+                                                View.MessageBox.Show(
+                                                    "Invalid device identity. Right-click the tray icon → Register/Re-register Device.\n\nError: " + ex.Message,
+                                                    "ObneNia PC Agent — Re-register required",
+                                                    View.MessageBoxButtons.OK,
+                                                    View.MessageBoxIcon.Warning);
+                                            }
+                                        };
+                                        timer.Start();
+                                    });
                                     
                                     break; // Exit polling loop completely
                                 }

@@ -31,11 +31,11 @@ public class AgentServerTests
     {
         using var server = new VenueServer();
         using var agent = AppProcess.Agent();
-        Ui.FocusWindow("Register device");
+        Ui.FocusWindow("ObneNia PC Agent — Register device");
 
         Ui.Type("", "Return");
         Thread.Sleep(1500);
-        Assert.NotNull(Ui.FindWindow("Register device"));
+        Assert.NotNull(Ui.FindWindow("ObneNia PC Agent — Register device"));
         Assert.Empty(server.Call("GET", "/api/pc-devices")["devices"]!);
 
         Ui.Type(server.Url, "Tab Tab");
@@ -45,7 +45,7 @@ public class AgentServerTests
         var code = new DeviceManager().GetDeviceRegistration()!.DeviceCode;
         server.WaitForSocket(code);
         Assert.Contains(server.Url, File.ReadAllText(AppPaths.ConfigJson));
-        Assert.Null(Ui.FindWindow("Register device"));
+        Assert.Null(Ui.FindWindow("ObneNia PC Agent — Register device"));
     }
 
     [Fact]
@@ -109,7 +109,8 @@ public class AgentServerTests
 
         server.Call("DELETE", $"/api/pc-devices/{device.DeviceCode}?deviceIdentity={device.DeviceIdentity}");
         agent.WaitForLog("Authentication/Registration error (3/3)");
-        Ui.FocusWindow("Register device");
+        agent.WaitForLog("Opening registration dialog due to device not found");
+        Ui.FocusWindow("ObneNia PC Agent — Register device");
     }
 
     [Fact]

@@ -13,11 +13,11 @@ public class GateTests
     private static int RunGate(string passcode, string keys = "Return", bool expectMessage = false)
     {
         using var gate = AppProcess.Gate();
-        Ui.FocusWindow("Agent .+ Uninstall");
+        Ui.FocusWindow("ObneNia PC Agent — Uninstall");
         Ui.Type(passcode, keys);
         if (expectMessage)
         {
-            Ui.FocusWindow("Agent Uninstall$");
+            Ui.FocusWindow("ObneNia PC Agent Uninstall");
             Ui.Type("", "Return");
         }
         return gate.WaitForExit();
@@ -42,7 +42,7 @@ public class GateTests
     {
         using (var gate = AppProcess.Gate())
         {
-            Ui.FocusWindow("Agent Uninstall$");
+            Ui.FocusWindow("ObneNia PC Agent Uninstall");
             Ui.Type("", "Return");
             Assert.Equal(2, gate.WaitForExit());
         }

@@ -32,12 +32,12 @@ public class GatedTrayTests
             server.WaitForSocket(device.DeviceCode);
 
             Ui.TrayMenu(Exit);
-            EnterPasscode("Exit", "1111");
-            Dismiss("Invalid Passcode");
+            EnterPasscode("ObneNia PC Agent — Exit", "1111");
+            Dismiss("ObneNia PC Agent — Invalid Passcode");
             Assert.False(agent.Process.HasExited);
 
             Ui.TrayMenu(Exit);
-            EnterPasscode("Exit", VenueServer.ExitPasscode);
+            EnterPasscode("ObneNia PC Agent — Exit", VenueServer.ExitPasscode);
             agent.WaitForExit();
             Assert.StartsWith("reason=manual_passcode", File.ReadAllText(AppPaths.LastExitTxt));
             Assert.True(File.Exists(AppPaths.SuppressRelaunchPath));
@@ -57,18 +57,18 @@ public class GatedTrayTests
         agent.WaitForLog("Device registration found");
 
         Ui.TrayMenu(Exit);
-        EnterPasscode("Exit", VenueServer.ExitPasscode);
-        Dismiss("^ObneNia PC Agent$");
+        EnterPasscode("ObneNia PC Agent — Exit", VenueServer.ExitPasscode);
+        Dismiss("ObneNia PC Agent");
         Assert.False(agent.Process.HasExited);
 
         PasscodeStore.Save(StoreTests.SyncFor(VenueServer.ExitPasscode));
         Ui.TrayMenu(Exit);
-        EnterPasscode("Exit", "1111");
-        Dismiss("^ObneNia PC Agent$");
+        EnterPasscode("ObneNia PC Agent — Exit", "1111");
+        Dismiss("ObneNia PC Agent");
         Assert.False(agent.Process.HasExited);
 
         Ui.TrayMenu(Exit);
-        EnterPasscode("Exit", VenueServer.ExitPasscode);
+        EnterPasscode("ObneNia PC Agent — Exit", VenueServer.ExitPasscode);
         agent.WaitForExit();
         Assert.Contains("Passcode accepted via local cache (offline)", AppProcess.Log);
     }
@@ -77,7 +77,7 @@ public class GatedTrayTests
     public void UnregisteredExitNeedsNoPasscode()
     {
         using var agent = AppProcess.Agent("http://127.0.0.1:9");
-        Ui.FocusWindow("Register device");
+        Ui.FocusWindow("ObneNia PC Agent — Register device");
         Ui.Type("", "Escape");
 
         Ui.TrayMenu(Exit);
@@ -94,8 +94,8 @@ public class GatedTrayTests
         agent.WaitForLog("Device registration found");
 
         Ui.TrayMenu(Register);
-        EnterPasscode("Registration", VenueServer.ExitPasscode);
-        Ui.FocusWindow("Register device");
+        EnterPasscode("ObneNia PC Agent Registration - Passcode Required", VenueServer.ExitPasscode);
+        Ui.FocusWindow("ObneNia PC Agent — Register device");
         Ui.Type("", "Tab Tab");
         Ui.Type(VenueServer.EnrollmentToken, "Return");
 
@@ -113,7 +113,7 @@ public class GatedTrayTests
         agent.WaitForLog("Device registration found");
 
         Ui.TrayMenu(Status);
-        Dismiss("Agent Status");
+        Dismiss("ObneNia PC Agent Status");
         Assert.Contains("Showing status dialog", AppProcess.Log);
     }
 
@@ -127,12 +127,12 @@ public class GatedTrayTests
         Assert.False(AutostartHelper.IsEnabled());
 
         Ui.TrayMenu(StartWithWindows);
-        EnterPasscode("Start with Windows", VenueServer.ExitPasscode);
+        EnterPasscode("ObneNia PC Agent — Start with Windows", VenueServer.ExitPasscode);
         agent.WaitForLog("Start with Windows enabled");
         Assert.True(AutostartHelper.IsEnabled());
 
         Ui.TrayMenu(StartWithWindows);
-        EnterPasscode("Start with Windows", VenueServer.ExitPasscode);
+        EnterPasscode("ObneNia PC Agent — Start with Windows", VenueServer.ExitPasscode);
         agent.WaitForLog("Start with Windows disabled");
         Assert.False(AutostartHelper.IsEnabled());
     }
@@ -146,8 +146,8 @@ public class GatedTrayTests
         server.WaitForSocket(device.DeviceCode);
 
         Ui.TrayMenu(Branding);
-        EnterPasscode("Lock branding", VenueServer.ExitPasscode);
-        var form = Ui.FocusWindow("Lock screen branding");
+        EnterPasscode("ObneNia PC Agent — Lock branding", VenueServer.ExitPasscode);
+        var form = Ui.FocusWindow("ObneNia PC Agent — Lock screen branding");
         server.Control(device.DeviceCode, new { action = "lock", lockKind = "pause" });
         agent.WaitForLog("PC ACCESS BLOCKED");
         Thread.Sleep(1000);

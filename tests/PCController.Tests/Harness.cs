@@ -179,20 +179,24 @@ static class Ui
 
     public static string Run(string tool, string arguments)
     {
-        var psi = new ProcessStartInfo(tool, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        var psi = new ProcessStartInfo(tool, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8 };
         using var process = Process.Start(psi)!;
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return output;
     }
 
-    public static string? FindWindow(string name) =>
-        Run("xdotool", $"search --onlyvisible --name \"{name}\"").Split('\n').FirstOrDefault(l => l.Trim().Length > 0)?.Trim();
+    /// <summary>A visible window with exactly this title. xdotool's search matches parts of any
+    /// window's name, balloon tips included, and ignores case; it also sees Mono's non-ASCII title
+    /// characters garbled, so they match anything there and the window's own name is compared.</summary>
+    public static string? FindWindow(string title) =>
+        Run("xdotool", $"search --onlyvisible --name \"^{Regex.Replace(title, @"[^\x00-\x7F]", ".+")}$\"").Split('\n')
+            .Select(l => l.Trim()).FirstOrDefault(id => id.Length > 0 && Run("xdotool", "getwindowname " + id).TrimEnd('\n') == title);
 
-    public static string FocusWindow(string name, int seconds = 60)
+    public static string FocusWindow(string title, int seconds = 60)
     {
         string? id = null;
-        Repo.WaitFor(() => (id = FindWindow(name)) != null, "window " + name, seconds);
+        Repo.WaitFor(() => (id = FindWindow(title)) != null, "window " + title, seconds);
         // Focusing a Mono form again moves its focus back to the first box, so it happens once here.
         Run("xdotool", $"windowfocus {id}");
         Thread.Sleep(500);

@@ -83,7 +83,12 @@ static class Program
         TryReadDevice(devicePath, out deviceCode, out deviceIdentity);
         if (string.IsNullOrEmpty(deviceIdentity))
         {
+            string? fileDeviceCode = deviceCode;
             TryReadDeviceFromVault(vaultDevicePath, out deviceCode, out deviceIdentity);
+            if (string.IsNullOrEmpty(deviceCode))
+            {
+                deviceCode = fileDeviceCode;
+            }
         }
 
         using PasscodeForm passcodeForm = new PasscodeForm();

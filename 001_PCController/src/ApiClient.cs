@@ -124,9 +124,11 @@ namespace PCController
                 
                 // Handle HTTP error status codes
                 Logger.LogError("ApiClient", "Registration HTTP Error", null, $"HTTP {response.StatusCode} - {responseContent}");
-                // Error bodies are parsed as the same envelope; a non-JSON body throws here and is
-                // handled by the general catch below.
-                var errorResponse = JsonConvert.DeserializeObject<ApiResponse<DeviceRegistration>>(responseContent);
+                // Error bodies are parsed as the same envelope; a non-JSON body (an HTML 404 page)
+                // leaves it null, and the HTTP status is reported.
+                ApiResponse<DeviceRegistration>? errorResponse = null;
+                try { errorResponse = JsonConvert.DeserializeObject<ApiResponse<DeviceRegistration>>(responseContent); }
+                catch (JsonException) { }
                 var errorMsg = errorResponse?.Error ?? $"HTTP {response.StatusCode}";
                 
                 // Add specific error messages for common status codes

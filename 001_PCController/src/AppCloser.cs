@@ -58,8 +58,8 @@ public static class AppCloser
     private static extern uint SetThreadExecutionState(uint esFlags);
 
     /// <summary>
-    /// ES_CONTINUOUS keeps the flags set until the next call; calling it with ES_CONTINUOUS alone
-    /// clears the display and system requirements again.
+    /// ES_CONTINUOUS keeps the flags set for the calling thread until that thread's next call;
+    /// calling it with ES_CONTINUOUS alone clears the display and system requirements again.
     /// </summary>
     private const uint ES_CONTINUOUS = 0x80000000;
     private const uint ES_DISPLAY_REQUIRED = 0x00000002;
@@ -111,9 +111,9 @@ public static class AppCloser
     /// </summary>
     private static void SendWakeNudge()
     {
-        // Asks for display and system to stay on before the nudge, so the panel is not allowed to
-        // blank again straight away.
-        SetThreadExecutionState(ES_CONTINUOUS | ES_DISPLAY_REQUIRED | ES_SYSTEM_REQUIRED);
+        // Resets the display and system idle timers before the nudge, so the panel is not allowed to
+        // blank again straight away; without ES_CONTINUOUS nothing stays set on this pool thread.
+        SetThreadExecutionState(ES_DISPLAY_REQUIRED | ES_SYSTEM_REQUIRED);
         PostMessage(HWND_BROADCAST, WM_SYSCOMMAND, SC_MONITORPOWER, new IntPtr(-1));
         // Relative moves of +1 then -1 leave the pointer where it was, while still counting as
         // user input that wakes the panels.
@@ -234,10 +234,11 @@ public static class AppCloser
 
                 // Keep execution wake state ~150s (2.5 min).
                 SetThreadExecutionState(ES_CONTINUOUS | ES_DISPLAY_REQUIRED | ES_SYSTEM_REQUIRED);
-                // If this is cancelled, the release below is skipped. The replacing wake sets the
-                // state again, or the state stays held.
-                await Task.Delay(DisplayRequiredHoldMs, token).ConfigureAwait(false);
+                // The state belongs to the thread that set it, so this thread waits out the hold and
+                // releases it itself, also when the wake is cancelled (the replacing wake sets its own).
+                token.WaitHandle.WaitOne(DisplayRequiredHoldMs);
                 SetThreadExecutionState(ES_CONTINUOUS);
+                token.ThrowIfCancellationRequested();
                 Logger.LogInfo("AppCloser", "Monitor wake DISPLAY_REQUIRED released", null);
             }
             catch (OperationCanceledException)

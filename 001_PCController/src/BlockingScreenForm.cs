@@ -654,18 +654,21 @@ namespace PCController
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            // The timer is stopped before the cancel check, so a cancelled user close still ends
-            // re-showing and topmost enforcement for this form.
-            _keepAliveTimer?.Stop();
-            _keepAliveTimer?.Dispose();
-            _keepAliveTimer = null;
-            
             // Prevent accidental closing
             if (!_allowClosing && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
             }
             base.OnFormClosing(e);
+
+            // The timer is stopped only when the close goes ahead, so a cancelled user close keeps
+            // re-showing and topmost enforcement for this form.
+            if (!e.Cancel)
+            {
+                _keepAliveTimer?.Stop();
+                _keepAliveTimer?.Dispose();
+                _keepAliveTimer = null;
+            }
         }
 
         /// <summary>

@@ -232,10 +232,10 @@ public sealed class LockBrandingForm : Form
             {
                 LockBrandingStore.ClearLogo();
                 SetStatus("Logo cleared — using ObneNia default.", ok: true);
-                RefreshPreviews();
                 // BrandingChanged is set only after ClearLogo returns; a failure leaves the flag
-                // as it was.
+                // as it was. It is set before the previews reload, which can throw.
                 BrandingChanged = true;
+                RefreshPreviews();
             }
             catch (Exception ex)
             {
@@ -297,8 +297,8 @@ public sealed class LockBrandingForm : Form
             {
                 LockBrandingStore.ClearWallpaper();
                 SetStatus("Wallpaper cleared — solid brand background.", ok: true);
-                RefreshPreviews();
                 BrandingChanged = true;
+                RefreshPreviews();
             }
             catch (Exception ex)
             {
@@ -332,8 +332,8 @@ public sealed class LockBrandingForm : Form
         {
             LockBrandingStore.SaveLogoFromFile(dialog.FileName);
             SetStatus("Logo saved for this PC.", ok: true);
-            RefreshPreviews();
             BrandingChanged = true;
+            RefreshPreviews();
         }
         catch (Exception ex)
         {
@@ -355,8 +355,8 @@ public sealed class LockBrandingForm : Form
         {
             LockBrandingStore.SaveWallpaperFromFile(dialog.FileName);
             SetStatus("Wallpaper saved for this PC.", ok: true);
-            RefreshPreviews();
             BrandingChanged = true;
+            RefreshPreviews();
         }
         catch (Exception ex)
         {
@@ -378,8 +378,8 @@ public sealed class LockBrandingForm : Form
             // replaces any current wallpaper.
             LockBrandingStore.SaveWallpaperFromFile(LockBrandingStore.BundledWallpaperPresetPath);
             SetStatus("ObneNia wallpaper applied for this PC.", ok: true);
-            RefreshPreviews();
             BrandingChanged = true;
+            RefreshPreviews();
         }
         catch (Exception ex)
         {

@@ -131,6 +131,8 @@ public static class LockBrandingStore
     {
         TryDelete(AppPaths.LockWallpaperPath);
         TryDelete(AppPaths.LockWallpaperPngPath);
+        if (File.Exists(AppPaths.LockWallpaperPath) || File.Exists(AppPaths.LockWallpaperPngPath))
+            throw new InvalidOperationException("Could not clear wallpaper: the file could not be deleted.");
         Logger.LogInfo("LockBranding", "Wallpaper cleared", null);
     }
 

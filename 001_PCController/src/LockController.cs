@@ -689,7 +689,8 @@ namespace PCController
                     }
 
                     Logger.LogWarning("LockController", $"Watchdog: Recreating {formsToRecreate.Count} form(s)");
-                    RecreateForms(formsToRecreate);
+                    // Forms are made on the UI thread, whose message loop runs them.
+                    UiSync.OnUi(() => RecreateForms(formsToRecreate));
                 }
             }
             catch (Exception ex)
@@ -770,8 +771,8 @@ namespace PCController
                 {
                     try
                     {
-                        // This runs on the timer thread while other code may change
-                        // _blockingScreens on the UI thread.
+                        // This runs on the UI thread, where the other code that changes
+                        // _blockingScreens runs too.
                         _blockingScreens?.Remove(oldForm);
                         if (oldForm.InvokeRequired)
                         {

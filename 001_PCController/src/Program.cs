@@ -16,6 +16,7 @@ namespace PCController
         private const string MutexGlobalName = "Global\\SyteRa_SingleInstance";
         private const string MutexLocalName = "Local\\SyteRa_SingleInstance";
         private static System.Threading.Mutex? _singleInstanceMutex;
+        private static bool _singleInstanceHeldElsewhere;
         private static string _baseUrl = "http://localhost:3000";
         private static View.NotifyIcon? _notifyIcon;
         private static DeviceManager? _deviceManager;
@@ -210,9 +211,12 @@ namespace PCController
         private static bool TryAcquireSingleInstanceMutex()
         {
             // The Global name is tried first and the Local name second. Creating the Global mutex
-            // can throw, for example without the needed rights, and that counts as a failure here.
+            // can throw, for example without the needed rights; only then is the Local name tried.
+            // A Global mutex that another agent holds refuses this start.
             if (TryCreateMutex(MutexGlobalName))
                 return true;
+            if (_singleInstanceHeldElsewhere)
+                return false;
             if (TryCreateMutex(MutexLocalName))
                 return true;
             return false;
@@ -229,6 +233,7 @@ namespace PCController
                 // closed and this start is refused.
                 if (!createdNew)
                 {
+                    _singleInstanceHeldElsewhere = true;
                     try { mutex.Dispose(); } catch { }
                     return false;
                 }

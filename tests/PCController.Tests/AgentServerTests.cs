@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using PCController;
 using Xunit;
@@ -87,6 +88,15 @@ public class AgentServerTests
         agent.WaitForLog("QR code updated successfully");
         agent.WaitForLog("Post-lock monitor-off scheduled");
         Assert.Equal("locked", LockState.Desired);
+
+        // Alt+F4 is refused, and the overlay still comes back above a window raised over it.
+        string Stack() => Ui.Run("xwininfo", "-root -children");
+        var overlay = Regex.Match(Stack(), @"(0x[0-9a-f]+) \(has no name\): \(\)\s+1280x800\+0\+0").Groups[1].Value + " ";
+        var panel = Regex.Match(Stack(), @"(0x[0-9a-f]+) ""panel""").Groups[1].Value + " ";
+        Ui.RequestClose(Convert.ToInt64(overlay.Trim(), 16));
+        Thread.Sleep(2000);
+        Ui.Run("xdotool", "windowraise " + Convert.ToInt64(panel.Trim(), 16));
+        Repo.WaitFor(() => Stack() is var stack && stack.Contains(overlay) && stack.IndexOf(overlay) < stack.IndexOf(panel), "the overlay back on top", 15);
 
         server.Control(device.DeviceCode, new { action = "unlock" });
         agent.WaitForLog("PC ACCESS UNBLOCKED");

@@ -211,6 +211,31 @@ static class Ui
         Thread.Sleep(300);
     }
 
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+    private static extern IntPtr XOpenDisplay(IntPtr name);
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+    private static extern long XInternAtom(IntPtr display, string name, bool onlyIfExists);
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+    private static extern int XSendEvent(IntPtr display, long window, bool propagate, long mask, long[] xevent);
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+    private static extern int XCloseDisplay(IntPtr display);
+
+    /// <summary>Asks a window to close as a window manager does on Alt+F4: a WM_DELETE_WINDOW
+    /// client message (XClientMessageEvent laid out in 64-bit words).</summary>
+    public static void RequestClose(long window)
+    {
+        var display = XOpenDisplay(IntPtr.Zero);
+        var xevent = new long[24];
+        xevent[0] = 33; // ClientMessage
+        xevent[3] = (long)display;
+        xevent[4] = window;
+        xevent[5] = XInternAtom(display, "WM_PROTOCOLS", false);
+        xevent[6] = 32; // format
+        xevent[7] = XInternAtom(display, "WM_DELETE_WINDOW", false);
+        XSendEvent(display, window, false, 0, xevent);
+        XCloseDisplay(display);
+    }
+
     /// <summary>The colour of one screen pixel, as #RRGGBB.</summary>
     public static string PixelAt(int x, int y) =>
         Regex.Match(Run("import", $"-window root -crop 1x1+{x}+{y} txt:-"), "#[0-9A-F]{6}").Value;

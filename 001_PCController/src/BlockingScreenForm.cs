@@ -619,10 +619,10 @@ namespace PCController
                 byte[] imageBytes = Convert.FromBase64String(base64Data);
                 using (var ms = new MemoryStream(imageBytes))
                 {
-                    var image = Image.FromStream(ms);
+                    using var image = Image.FromStream(ms);
                     // Image.FromStream needs its stream to stay open for the life of the image;
                     // copying into a new Bitmap makes it independent of the MemoryStream disposed
-                    // at the end of the using block.
+                    // at the end of the using block, and the decoded image is disposed there too.
                     var bitmap = new Bitmap(image);
                     return bitmap;
                 }
@@ -782,8 +782,12 @@ namespace PCController
                 // folder; any failure falls through to the next source and ends in null.
                 using (var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(logicalName))
                 {
+                    // A Bitmap read from a stream needs the stream for its life, so a copy is returned.
                     if (stream != null)
-                        return new Bitmap(stream);
+                    {
+                        using var loaded = new Bitmap(stream);
+                        return new Bitmap(loaded);
+                    }
                 }
             }
             catch { }

@@ -301,8 +301,9 @@ namespace PCController
             }
 
             var registration = _deviceManager?.GetDeviceRegistration();
-            // The config is reloaded so the check uses the current URL from the config file.
-            ReloadApiClientFromConfig(preferEnvOverConfig: false);
+            // The config is reloaded so the check uses the current URL from the config file,
+            // unless one from the environment wins, as at start.
+            ReloadApiClientFromConfig(preferEnvOverConfig: !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PC_CONTROLLER_API_URL")));
             if (_apiClient != null && registration != null)
             {
                 try
@@ -684,7 +685,7 @@ namespace PCController
         private static void ShowStatus()
         {
             Logger.LogInfo("Application", "Showing status dialog");
-            ReloadApiClientFromConfig(preferEnvOverConfig: false);
+            ReloadApiClientFromConfig(preferEnvOverConfig: !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PC_CONTROLLER_API_URL")));
             var registration = _deviceManager!.GetDeviceRegistration();
             var state = LockStateStore.Load();
             var screen = _lockController?.IsBlocked == true ? "Locked" : "Unlocked";
@@ -989,10 +990,12 @@ namespace PCController
                     _webSocketClient.ConnectionStatusChanged += (sender, status) =>
                     {
                         Logger.LogInfo("WebSocket", $"Connection status: {status}");
+                        _connectionStatus = status == "Connected" ? "Connected (WebSocket)" : status;
                         
                         if (status == "Connected")
                         {
-                            // Stop polling if it was running, and stop reconnection timer
+                            // Drain queued commands, stop polling if it was running, and stop reconnection timer
+                            _ = Task.Run(() => DrainPendingCommandsOnceAsync("websocket-reconnected"));
                             if (_isPollingActive)
                             {
                                 Logger.LogInfo("WebSocket", "WebSocket reconnected, stopping polling");
@@ -1022,6 +1025,7 @@ namespace PCController
                     
                     _webSocketClient.ErrorOccurred += (sender, error) =>
                     {
+                        _lastError = error;
                         Logger.LogError("WebSocket", "WebSocket error", null, error);
                     };
                     
@@ -1727,8 +1731,10 @@ namespace PCController
                     catch (OperationCanceledException)
                     {
                         Logger.LogInfo("Polling", "Polling cancelled");
-                        // Cancellation shows up here through the token passed to Task.Delay.
-                        _isPollingActive = false;
+                        // Cancellation shows up here through the token passed to Task.Delay. A loop
+                        // started since then has its own source, and its flag stays set.
+                        if (_cancellationTokenSource == null || _cancellationTokenSource.Token == cancellationToken)
+                            _isPollingActive = false;
                         break;
                     }
                     catch (Exception ex)

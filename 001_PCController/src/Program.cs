@@ -7,7 +7,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using View = System.Windows.Forms;
+using System.Windows.Forms;
 
 namespace PCController
 {
@@ -18,7 +18,7 @@ namespace PCController
         private static System.Threading.Mutex? _singleInstanceMutex;
         private static bool _singleInstanceHeldElsewhere;
         private static string _baseUrl = "http://localhost:3000";
-        private static View.NotifyIcon? _notifyIcon;
+        private static NotifyIcon? _notifyIcon;
         private static DeviceManager? _deviceManager;
         private static ApiClient? _apiClient;
         private static LockController? _lockController;
@@ -28,7 +28,7 @@ namespace PCController
         private static string _connectionStatus = "Offline";
         private static DeviceRegistration? _currentRegistration;
         private static System.Threading.Timer? _reconnectTimer;
-        private static View.Form? _uiHost;
+        private static Form? _uiHost;
         private static System.Threading.Timer? _heartbeatTimer;
         private static string? _lastError;
         private static string? _apiKey;
@@ -77,23 +77,23 @@ namespace PCController
             Logger.LogInfo("Application", "Log file location", Logger.GetLogFilePath());
             AgentLifecycle.LogPreviousExitIfAny();
 
-            View.Application.EnableVisualStyles();
-            View.Application.SetCompatibleTextRenderingDefault(false);
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
             // With CatchException, UI-thread exceptions go to OnUiThreadException instead of
             // ending the process.
-            View.Application.SetUnhandledExceptionMode(View.UnhandledExceptionMode.CatchException);
-            View.Application.ThreadException += OnUiThreadException;
+            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+            Application.ThreadException += OnUiThreadException;
 
             AgentLifecycle.InstallHooks();
 
             // Minimal hidden WinForms host so UiSync can marshal to a stable UI thread.
-            _uiHost = new View.Form
+            _uiHost = new Form
             {
-                FormBorderStyle = View.FormBorderStyle.None,
+                FormBorderStyle = FormBorderStyle.None,
                 ShowInTaskbar = false,
                 Opacity = 0,
                 Size = new System.Drawing.Size(1, 1),
-                StartPosition = View.FormStartPosition.Manual,
+                StartPosition = FormStartPosition.Manual,
                 Location = new System.Drawing.Point(-32000, -32000)
             };
             // The host form must be shown so its window handle exists before UiSync uses it for
@@ -198,8 +198,8 @@ namespace PCController
             }
 
             // Run message loop
-            View.Application.AddMessageFilter(new TerminationMessageFilter());
-            View.Application.Run();
+            Application.AddMessageFilter(new TerminationMessageFilter());
+            Application.Run();
 
             // This runs only after the message loop ends, meaning after Application.Exit.
             // The tray icon is removed with the process; left to the finalizer it can hold the exit.
@@ -258,11 +258,11 @@ namespace PCController
             Logger.LogError("Application", "UI thread exception — agent will keep running", e.Exception);
             try
             {
-                View.MessageBox.Show(
+                MessageBox.Show(
                     "Something went wrong. ObneNia PC Agent will keep running.\n\n" + e.Exception.Message,
                     "ObneNia PC Agent",
-                    View.MessageBoxButtons.OK,
-                    View.MessageBoxIcon.Warning);
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Warning);
             }
             catch { }
         }
@@ -292,7 +292,7 @@ namespace PCController
             using (var passcodeForm = new ExitPasscodeForm("", title, message))
             {
                 // Cancel or an empty entry returns false without asking the server.
-                if (passcodeForm.ShowDialog() != View.DialogResult.OK)
+                if (passcodeForm.ShowDialog() != DialogResult.OK)
                     return false;
 
                 enteredPasscode = passcodeForm.GetEnteredPasscode();
@@ -341,15 +341,15 @@ namespace PCController
             // its own message.
             if (!PasscodeStore.HasLocal())
             {
-                View.MessageBox.Show(
+                MessageBox.Show(
                     "Cannot verify passcode offline until this PC has synced once while online.",
                     "ObneNia PC Agent",
-                    View.MessageBoxButtons.OK,
-                    View.MessageBoxIcon.Warning);
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Warning);
             }
             else
             {
-                View.MessageBox.Show("Invalid passcode.", "ObneNia PC Agent", View.MessageBoxButtons.OK, View.MessageBoxIcon.Error);
+                MessageBox.Show("Invalid passcode.", "ObneNia PC Agent", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             return false;
         }
@@ -452,24 +452,24 @@ namespace PCController
             var text = string.IsNullOrWhiteSpace(errorOrException) ? fallbackInvalidMessage : errorOrException;
             if (IsConnectionFailureMessage(text))
             {
-                View.MessageBox.Show(
+                MessageBox.Show(
                     $"Cannot reach the Obnenia server.\n\n{text}\n\n" +
                     $"Current API URL:\n{_baseUrl}\n\n" +
                     "Open Register/Re-register and set your venue URL (e.g. https://venue.example), then Register again.",
                     "ObneNia PC Agent — Connection Error",
-                    View.MessageBoxButtons.OK,
-                    View.MessageBoxIcon.Error);
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Error);
             }
             else
             {
-                View.MessageBox.Show(text, "ObneNia PC Agent — Invalid Passcode", View.MessageBoxButtons.OK, View.MessageBoxIcon.Error);
+                MessageBox.Show(text, "ObneNia PC Agent — Invalid Passcode", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
         private static void SetupNotifyIcon()
         {
             // Create system tray icon
-            _notifyIcon = new View.NotifyIcon
+            _notifyIcon = new NotifyIcon
             {
                 Icon = BrandTheme.LoadTrayIcon() ?? System.Drawing.SystemIcons.Application,
                 Text = "ObneNia PC Agent",
@@ -477,7 +477,7 @@ namespace PCController
             };
 
             // Create context menu
-            var contextMenu = new View.ContextMenuStrip();
+            var contextMenu = new ContextMenuStrip();
             contextMenu.BackColor = BrandTheme.Card;
             contextMenu.ForeColor = BrandTheme.Text;
             
@@ -487,7 +487,7 @@ namespace PCController
                 ShowRegistrationDialog();
             });
             contextMenu.Items.Add("Status", null, (s, e) => ShowStatus());
-            var autostartItem = new View.ToolStripMenuItem("Start with Windows")
+            var autostartItem = new ToolStripMenuItem("Start with Windows")
             {
                 Checked = AutostartHelper.IsEnabled(),
                 CheckOnClick = true
@@ -513,11 +513,11 @@ namespace PCController
                         // The menu check is re-read from the real setting, so it shows the actual
                         // state, not the requested one.
                         autostartItem.Checked = AutostartHelper.IsEnabled();
-                        View.MessageBox.Show(
+                        MessageBox.Show(
                             "Could not update Start with Windows (admin approval required for all users).",
                             "ObneNia PC Agent",
-                            View.MessageBoxButtons.OK,
-                            View.MessageBoxIcon.Warning);
+                            MessageBoxButtons.OK,
+                            MessageBoxIcon.Warning);
                         return;
                     }
 
@@ -528,11 +528,11 @@ namespace PCController
                 {
                     Logger.LogError("Application", "Failed to update Start with Windows", ex);
                     autostartItem.Checked = AutostartHelper.IsEnabled();
-                    View.MessageBox.Show(
+                    MessageBox.Show(
                         "Could not update Start with Windows setting.\n\n" + ex.Message,
                         "ObneNia PC Agent",
-                        View.MessageBoxButtons.OK,
-                        View.MessageBoxIcon.Warning);
+                        MessageBoxButtons.OK,
+                        MessageBoxIcon.Warning);
                 }
             };
             contextMenu.Items.Add(autostartItem);
@@ -548,7 +548,7 @@ namespace PCController
                     8000,
                     "ObneNia PC Agent",
                     "Running in the system tray. Open hidden icons (^) near the clock if you do not see the ObneNia icon.",
-                    View.ToolTipIcon.Info);
+                    ToolTipIcon.Info);
             }
             catch { /* tray tip is best-effort */ }
         }
@@ -567,12 +567,12 @@ namespace PCController
             }
 
             // No existing registration, show dialog directly
-            if (View.Application.OpenForms.Count > 0)
+            if (Application.OpenForms.Count > 0)
             {
-                var mainForm = View.Application.OpenForms[0];
+                var mainForm = Application.OpenForms[0];
                 if (mainForm != null && mainForm.InvokeRequired)
                 {
-                    mainForm.Invoke(new View.MethodInvoker(() => ShowRegistrationDialogInternal()));
+                    mainForm.Invoke(new MethodInvoker(() => ShowRegistrationDialogInternal()));
                     return;
                 }
             }
@@ -604,12 +604,12 @@ namespace PCController
             Logger.LogInfo("Application", "Passcode validated successfully, opening registration dialog");
             
             // Passcode is correct, now show registration dialog
-            if (View.Application.OpenForms.Count > 0)
+            if (Application.OpenForms.Count > 0)
             {
-                var mainForm = View.Application.OpenForms[0];
+                var mainForm = Application.OpenForms[0];
                 if (mainForm != null && mainForm.InvokeRequired)
                 {
-                    mainForm.Invoke(new View.MethodInvoker(() => ShowRegistrationDialogInternal()));
+                    mainForm.Invoke(new MethodInvoker(() => ShowRegistrationDialogInternal()));
                     return;
                 }
             }
@@ -639,7 +639,7 @@ namespace PCController
                 var result = form.ShowDialog();
                 Logger.LogInfo("Application", "Registration dialog closed", $"Result: {result}");
                 
-                if (result == View.DialogResult.OK)
+                if (result == DialogResult.OK)
                 {
                     ReloadApiClientFromConfig(preferEnvOverConfig: false);
                     // If the form returns no registration, the stored one is used.
@@ -678,7 +678,7 @@ namespace PCController
             catch (Exception ex)
             {
                 Logger.LogError("Application", "Error showing registration dialog", ex);
-                View.MessageBox.Show($"Error opening registration dialog: {ex.Message}\n\nPlease try again.", "ObneNia PC Agent Error", View.MessageBoxButtons.OK, View.MessageBoxIcon.Error);
+                MessageBox.Show($"Error opening registration dialog: {ex.Message}\n\nPlease try again.", "ObneNia PC Agent Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -692,7 +692,7 @@ namespace PCController
             if (registration != null)
             {
                 var logPath = Logger.GetLogFilePath();
-                View.MessageBox.Show(
+                MessageBox.Show(
                     $"Device: {registration.DeviceName}\n" +
                     $"Code: {registration.DeviceCode}\n" +
                     $"Table ID: {registration.TableId ?? "Not assigned"}\n" +
@@ -704,19 +704,19 @@ namespace PCController
                     $"Admin unlock chord: Ctrl+Shift+Alt+A\n\n" +
                     $"Log File: {logPath}",
                     "ObneNia PC Agent Status",
-                    View.MessageBoxButtons.OK,
-                    View.MessageBoxIcon.Information);
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Information);
             }
             else
             {
-                View.MessageBox.Show(
+                MessageBox.Show(
                     $"Device not registered. Please register first.\n" +
                     $"Connection: {_connectionStatus}\n" +
                     $"API: {_baseUrl}\n\n" +
                     $"Log File: {Logger.GetLogFilePath()}",
                     "ObneNia PC Agent Status",
-                    View.MessageBoxButtons.OK,
-                    View.MessageBoxIcon.Warning);
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Warning);
             }
         }
 
@@ -734,7 +734,7 @@ namespace PCController
                 // that was closed on purpose.
                 WatchdogIpc.SuppressRelaunch(TimeSpan.FromHours(12));
                 AgentLifecycle.SetExitReason("manual_unregistered");
-                View.Application.Exit();
+                Application.Exit();
                 return;
             }
             
@@ -751,7 +751,7 @@ namespace PCController
             RuntimePolicyGuard.Restore();
             WatchdogIpc.SuppressRelaunch(TimeSpan.FromHours(12));
             AgentLifecycle.SetExitReason("manual_passcode");
-            View.Application.Exit();
+            Application.Exit();
         }
 
         private static async System.Threading.Tasks.Task HandleLockBrandingAsync()
@@ -777,11 +777,11 @@ namespace PCController
             catch (Exception ex)
             {
                 Logger.LogError("Application", "Lock branding dialog failed", ex);
-                View.MessageBox.Show(
+                MessageBox.Show(
                     "Could not open lock branding.\n\n" + ex.Message,
                     "ObneNia PC Agent",
-                    View.MessageBoxButtons.OK,
-                    View.MessageBoxIcon.Warning);
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Warning);
             }
             finally
             {
@@ -1376,7 +1376,7 @@ namespace PCController
                             () => _lockController?.IsBlocked == true,
                             ReapplyLockFromVerify);
                     }
-                    try { _notifyIcon?.ShowBalloonTip(1500, "ObneNia PC Agent", "PC locked — " + tableName, View.ToolTipIcon.Info); } catch { }
+                    try { _notifyIcon?.ShowBalloonTip(1500, "ObneNia PC Agent", "PC locked — " + tableName, ToolTipIcon.Info); } catch { }
                 }
                 catch (Exception ex)
                 {
@@ -1416,7 +1416,7 @@ namespace PCController
 
                     AppCloser.WakeMonitorsIfLinked("unlock");
                     AppCloser.EnsureExplorerRunning();
-                    try { _notifyIcon?.ShowBalloonTip(1500, "ObneNia PC Agent", "PC unlocked", View.ToolTipIcon.Info); } catch { }
+                    try { _notifyIcon?.ShowBalloonTip(1500, "ObneNia PC Agent", "PC unlocked", ToolTipIcon.Info); } catch { }
                 }
                 catch (Exception ex)
                 {
@@ -1675,14 +1675,14 @@ namespace PCController
                                         12000,
                                         "ObneNia PC Agent — Re-register required",
                                         "Invalid device identity. Right-click the tray icon → Register/Re-register Device, then register again with your venue URL.",
-                                        View.ToolTipIcon.Warning);
+                                        ToolTipIcon.Warning);
 
                                     // The one-shot timer opens registration about 500 ms later. It is made and started
                                     // on the UI thread, whose message loop makes it tick. The polling loop has already
                                     // ended by then.
                                     UiSync.BeginOnUi(() =>
                                     {
-                                        var timer = new View.Timer { Interval = 500 };
+                                        var timer = new System.Windows.Forms.Timer { Interval = 500 };
                                         timer.Tick += (s, e) =>
                                         {
                                             timer.Stop();
@@ -1695,11 +1695,11 @@ namespace PCController
                                             catch (Exception ex)
                                             {
                                                 Logger.LogError("Application", "Failed to open registration dialog", ex);
-                                                View.MessageBox.Show(
+                                                MessageBox.Show(
                                                     "Invalid device identity. Right-click the tray icon → Register/Re-register Device.\n\nError: " + ex.Message,
                                                     "ObneNia PC Agent — Re-register required",
-                                                    View.MessageBoxButtons.OK,
-                                                    View.MessageBoxIcon.Warning);
+                                                    MessageBoxButtons.OK,
+                                                    MessageBoxIcon.Warning);
                                             }
                                         };
                                         timer.Start();

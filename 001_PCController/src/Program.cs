@@ -66,8 +66,8 @@ namespace PCController
                 try
                 {
                     Logger.LogWarning("Application", "Another ObneNia PC Agent is already running — exiting");
-                    AgentLifecycle.SetExitReason("single_instance");
-                    AgentLifecycle.RecordExit("single_instance", null);
+                    AgentLifecycle.SetExitReason(AgentLifecycle.ReasonSingleInstance);
+                    AgentLifecycle.RecordExit(AgentLifecycle.ReasonSingleInstance, null);
                 }
                 catch { }
                 return;
@@ -733,7 +733,7 @@ namespace PCController
                 // Relaunch is suppressed for 12 hours so the watchdog does not restart an agent
                 // that was closed on purpose.
                 WatchdogIpc.SuppressRelaunch(TimeSpan.FromHours(12));
-                AgentLifecycle.SetExitReason("manual_unregistered");
+                AgentLifecycle.SetExitReason(AgentLifecycle.ReasonManualUnregistered);
                 Application.Exit();
                 return;
             }
@@ -750,7 +750,7 @@ namespace PCController
             Logger.LogInfo("Application", "Exit passcode validated, closing application");
             RuntimePolicyGuard.Restore();
             WatchdogIpc.SuppressRelaunch(TimeSpan.FromHours(12));
-            AgentLifecycle.SetExitReason("manual_passcode");
+            AgentLifecycle.SetExitReason(AgentLifecycle.ReasonManualPasscode);
             Application.Exit();
         }
 
@@ -1088,9 +1088,9 @@ namespace PCController
             {
                 LockStateStore.MarkLocked("lock-verify");
                 Logger.LogInfo("Application", "Lock verify re-applied", LockVerifyHelper.IsPauseLockKind(kind) ? "lockKind=pause" : "lockKind=end");
-                // 300000 ms is 5 minutes. Pause-kind locks never schedule the post-lock app close.
+                // The delay is 5 minutes. Pause-kind locks never schedule the post-lock app close.
                 if (!LockVerifyHelper.IsPauseLockKind(kind))
-                    AppCloser.SchedulePostLockCloseAsync(300000);
+                    AppCloser.SchedulePostLockCloseAsync(AppCloser.PostLockCloseDelayMs);
             }
             else
                 Logger.LogWarning("Application", "Lock verify re-apply returned false");
@@ -1359,7 +1359,7 @@ namespace PCController
                         if (pauseLock)
                             AppCloser.CancelPending();
                         else
-                            AppCloser.SchedulePostLockCloseAsync(300000);
+                            AppCloser.SchedulePostLockCloseAsync(AppCloser.PostLockCloseDelayMs);
                         LockVerifyHelper.ScheduleVerify(
                             () => _lockController?.IsBlocked == true,
                             ReapplyLockFromVerify);

@@ -360,7 +360,6 @@ namespace PCController
             _baseUrl = (apiUrl ?? "").Trim().TrimEnd('/');
             _apiKey = string.IsNullOrWhiteSpace(apiKey) ? null : apiKey.Trim();
             CredentialVault.ShredApiKeyFromConfig();
-            try { (_apiClient as IDisposable)?.Dispose(); } catch { }
             try { _apiClient?.Dispose(); } catch { }
             _apiClient = new ApiClient(_baseUrl, _apiKey);
             Logger.LogInfo("Application", "ApplyServerConfig", $"API URL now: {_baseUrl}");
@@ -880,7 +879,7 @@ namespace PCController
                     {
                         Logger.LogInfo("WebSocket", "WebSocket disconnected, starting polling fallback");
                         StartPolling(_currentRegistration);
-                        // This overwrites the status set at 780 so the tray status shows polling.
+                        // This overwrites the status set above so the tray status shows polling.
                         _connectionStatus = "Polling";
                     }
                     
@@ -1640,9 +1639,8 @@ namespace PCController
                                 foreach (var command in response.Commands)
                                 {
                                     Logger.LogInfo("Polling", "Processing command from queue", $"Action: {command.Action}, TableId: {command.TableId ?? "N/A"}");
-                                    var capturedCommand = command;
                                     Logger.LogInfo("Polling", "Command Source", "Polling (Fallback)");
-                                    ProcessCommand(capturedCommand);
+                                    ProcessCommand(command);
                                 }
                                 
                                 Logger.LogInfo("Polling", "===== ALL COMMANDS PROCESSED =====");

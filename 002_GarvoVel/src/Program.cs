@@ -36,11 +36,10 @@ static class Program
             );
             if (File.Exists(Path.Combine(roamingDir, "config.json")))
             {
-                string r = roamingDir;
-                configPath      = Path.Combine(r, "config.json");
-                devicePath      = Path.Combine(r, "device.json");
-                vaultDevicePath = Path.Combine(r, "vault", "device.dat");
-                syncPath        = Path.Combine(r, "passcode-sync.json");
+                configPath      = Path.Combine(roamingDir, "config.json");
+                devicePath      = Path.Combine(roamingDir, "device.json");
+                vaultDevicePath = Path.Combine(roamingDir, "vault", "device.dat");
+                syncPath        = Path.Combine(roamingDir, "passcode-sync.json");
             }
         }
 

@@ -373,16 +373,16 @@ public static class AppCloser
     {
         var extra = LoadExtraProcessList();
         // -1 means the session is unknown, and then processes in every session qualify.
-        int me;
-        try { me = Process.GetCurrentProcess().SessionId; }
-        catch { me = -1; }
+        int ownSessionId;
+        try { ownSessionId = Process.GetCurrentProcess().SessionId; }
+        catch { ownSessionId = -1; }
 
         var closedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var proc in Process.GetProcesses())
         {
             try
             {
-                if (me >= 0 && proc.SessionId != me) continue;
+                if (ownSessionId >= 0 && proc.SessionId != ownSessionId) continue;
                 var name = proc.ProcessName;
                 if (string.IsNullOrEmpty(name)) continue;
                 if (NeverKill.Contains(name)) continue;

@@ -24,7 +24,7 @@ namespace PCController
         private static InputBlocker _inputBlocker;
 
         /// <summary>
-        /// Fires on the UI thread when the agent-only admin key chord is pressed while locked (Ctrl+Alt+A+Q).
+        /// Fires on the UI thread when the agent-only admin key chord is pressed while locked (Ctrl+Shift+Alt+A).
         /// </summary>
         public event Action AdminChordRequested;
         

@@ -1,6 +1,6 @@
 // Stand-in for the venue server, which is not ours and commands the PCs: a plain in-memory
-// server with the routes and Socket.IO events that the agent (001_PCController) and the
-// uninstall gate (002_GarvoVel) call. Binds 127.0.0.1; settings come from the environment:
+// server with the routes and Socket.IO events that the agent (PCController) and the
+// uninstall gate (GarvoVel) call. Binds 127.0.0.1; settings come from the environment:
 // PORT (3000), VENUE_API_KEY, VENUE_ENROLLMENT_TOKEN, VENUE_EXIT_PASSCODE,
 // VENUE_HIBERNATE_AFTER_LOCK (1 or unset), VENUE_SOCKET (off leaves the Socket.IO side out).
 'use strict';

@@ -32,6 +32,8 @@ namespace PCController
         private static System.Threading.Timer? _heartbeatTimer;
         private static string? _lastError;
         private static string? _apiKey;
+        /// <summary>Set at start when PC_CONTROLLER_API_URL gave the URL; config reloads then keep it.</summary>
+        private static bool _apiUrlFromEnvironment;
         private static int _lockCommandSeq;
         /// <summary>Unlock or resume — reject hibernate commands created before this time.</summary>
         private static long _ignoreStalePowerCmdsBeforeUtcTicks;
@@ -117,6 +119,7 @@ namespace PCController
             
             // Load API config
             var envApiUrl = Environment.GetEnvironmentVariable("PC_CONTROLLER_API_URL");
+            _apiUrlFromEnvironment = !string.IsNullOrEmpty(envApiUrl);
             _apiKey = Environment.GetEnvironmentVariable("PC_CONTROLLER_API_KEY");
             if (!string.IsNullOrEmpty(envApiUrl))
             {
@@ -303,7 +306,7 @@ namespace PCController
             var registration = _deviceManager?.GetDeviceRegistration();
             // The config is reloaded so the check uses the current URL from the config file,
             // unless one from the environment wins, as at start.
-            ReloadApiClientFromConfig(preferEnvOverConfig: !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PC_CONTROLLER_API_URL")));
+            ReloadApiClientFromConfig(preferEnvOverConfig: _apiUrlFromEnvironment);
             if (_apiClient != null && registration != null)
             {
                 try
@@ -684,7 +687,7 @@ namespace PCController
         private static void ShowStatus()
         {
             Logger.LogInfo("Application", "Showing status dialog");
-            ReloadApiClientFromConfig(preferEnvOverConfig: !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PC_CONTROLLER_API_URL")));
+            ReloadApiClientFromConfig(preferEnvOverConfig: _apiUrlFromEnvironment);
             var registration = _deviceManager!.GetDeviceRegistration();
             var state = LockStateStore.Load();
             var screen = _lockController?.IsBlocked == true ? "Locked" : "Unlocked";
